@@ -81,6 +81,13 @@ namespace EpicLootChestBridge
             MethodInfo register = api.GetMethod(
                 "RegisterInventoryProvider",
                 BindingFlags.Static | BindingFlags.Public);
+            // The registration is generic in T; it is closed over the game's item type before its
+            // parameters are read, so they and the delegates below name a concrete T.
+            if (register != null && register.IsGenericMethodDefinition)
+            {
+                register = register.MakeGenericMethod(Reflect.FindType("ItemDrop+ItemData"));
+            }
+
             _unregister = api.GetMethod(
                 "UnregisterInventoryProvider",
                 BindingFlags.Static | BindingFlags.Public);

@@ -59,7 +59,7 @@ public sealed class BridgeTests : IDisposable
         Load();
 
         Assert.Contains("[Info   :Epic Loot Chest Bridge] Enchanting table can now use materials from Valheim Plus Craft From Chest chests.", _log.ToString());
-        Assert.False(API.RegisterInventoryProvider("ValheimPlus.CraftFromChest", null, null, null, null));
+        Assert.False(API.RegisterInventoryProvider<ItemDrop.ItemData>("ValheimPlus.CraftFromChest", null, null, null, null));
     }
 
     [Fact]

@@ -11,12 +11,12 @@ namespace EpicLoot
     {
         private static readonly Dictionary<string, Provider> Providers = new Dictionary<string, Provider>();
 
-        public static bool RegisterInventoryProvider(
+        public static bool RegisterInventoryProvider<T>(
             string uniqueName,
-            Func<List<ItemDrop.ItemData>> getter,
+            Func<List<T>> getter,
             Func<string, int> countItem,
             Func<string, int, int> removeItem,
-            Func<ItemDrop.ItemData, int, int> removeItemStack)
+            Func<T, int, int> removeItemStack)
         {
             if (Providers.ContainsKey(uniqueName))
             {
