@@ -427,11 +427,11 @@ namespace EpicLootChestBridge
                     break;
                 }
 
-                UnityEngine.Object destroyed = chest as UnityEngine.Object;
+                UnityEngine.Object chestObject = chest as UnityEngine.Object;
                 // The cast to object tests the real reference, while Unity's overloaded == also
                 // reports a destroyed object as null, so only live-reference-but-destroyed chests
                 // reach the continue.
-                if ((object)destroyed != null && destroyed == null)
+                if ((object)chestObject != null && chestObject == null)
                 {
                     // skip chests whose Unity object has been destroyed
                     continue;
